@@ -1,0 +1,7 @@
+/*
+ * Delegate that reads a member's value from a source object.
+ */
+namespace ZendeNor.Reflection
+{
+	public delegate object GetHandler(object source);
+}
