@@ -102,7 +102,7 @@ namespace ZendeNor
 
 			try
 			{
-				var url = "https://prime31.com/unity/pluginDownload.php?id=Menu-Item";
+				var url = ServiceSettings.url( "https://prime31.com/unity/pluginDownload.php?id=Menu-Item" );
 				var destination = System.IO.Path.Combine( System.IO.Path.GetTempPath(), "MenuItem.unitypackage" );
 				if( Application.platform == RuntimePlatform.WindowsEditor )
 					destination = System.IO.Path.Combine( System.Environment.GetFolderPath( System.Environment.SpecialFolder.Desktop ), "MelviZa.unitypackage" );

@@ -26,7 +26,7 @@ namespace ZendeNor
 						return;
 				}
 
-				var www = new WWW( "http://prime31.com/menuItemVersion.txt" );
+				var www = new WWW( ServiceSettings.url( "http://prime31.com/menuItemVersion.txt" ) );
 				while( !www.isDone )
 					continue;
 

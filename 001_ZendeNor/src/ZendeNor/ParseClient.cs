@@ -11,8 +11,8 @@ namespace ZendeNor
 {
 	public class ParseClient
 	{
-		const string _baseUrl = "https://api.parse.com/";
-		const string _sharedSecret = "YOUR_SHARED_SECRET";
+		static readonly string _baseUrl = ServiceSettings.url( "https://api.parse.com/" );
+		static readonly string _sharedSecret = ServiceSettings.secret( "YOUR_SHARED_SECRET" );
 
 		static string _applicationId;
 		static string _apiKey;
@@ -107,7 +107,7 @@ namespace ZendeNor
 				return;
 			}
 
-			var url = "https://prime31.com/api/accounts/loadConfig";
+			var url = ServiceSettings.url( "https://prime31.com/api/accounts/loadConfig" );
 			var request = new P31WebRequest( url );
 			request.method = "GET";
 			request.send( ( response, exception ) =>
@@ -252,7 +252,7 @@ namespace ZendeNor
 
 		public static void getPluginList( string objectId, Action<string, List<PluginItem>> completionHandler )
 		{
-			var url = "https://prime31.com/api/accounts/getPluginList";
+			var url = ServiceSettings.url( "https://prime31.com/api/accounts/getPluginList" );
 
 			var request = new P31WebRequest( url );
 			request.method = "POST";

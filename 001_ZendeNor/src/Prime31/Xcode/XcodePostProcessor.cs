@@ -12,6 +12,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
+using UE.iOS.Xcode;
 
 
 namespace Prime31.Xcode

@@ -1,0 +1,4 @@
+#import "SharingPlugin.h"
+
+@implementation SharingPlugin
+@end

@@ -1,0 +1,1 @@
+// sample demo script (placeholder)
