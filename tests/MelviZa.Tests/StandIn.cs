@@ -1,0 +1,139 @@
+/*
+ * Test helpers: a fresh copy of the sample project per test, the stand-in editor run on it as a
+ * user runs it (a command script on standard input), and one store stand-in for the whole run
+ * that the settings PLUGIN_SERVICE_URL / PLUGIN_SERVICE_SECRET point at.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using StoreStandIn;
+using Xunit;
+
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
+namespace MelviZa.Tests
+{
+	static class StandIn
+	{
+		public const string menu = "run Tools/prime[31]/";
+		public static readonly string root = findRoot();
+		static readonly string _configuration = typeof( StandIn ).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>().Configuration;
+
+
+		static string findRoot()
+		{
+			var dir = AppContext.BaseDirectory;
+			while( !File.Exists( Path.Combine( dir, "MelviZa.sln" ) ) )
+				dir = Path.GetDirectoryName( dir );
+			return dir;
+		}
+
+
+		/// <summary>A copy of stubs/SampleProject in a new temp folder, without what builds leave there.</summary>
+		public static string newProject()
+		{
+			var source = Path.Combine( root, "stubs", "SampleProject" );
+			var project = Path.Combine( Path.GetTempPath(), "MelviZa.Tests", Guid.NewGuid().ToString( "N" ), "SampleProject" );
+			foreach( var file in Directory.GetFiles( source, "*", SearchOption.AllDirectories ) )
+			{
+				var relative = Path.GetRelativePath( source, file );
+				if( relative.StartsWith( "Library" ) || relative.StartsWith( "Temp" ) || relative.Split( Path.DirectorySeparatorChar )[0].EndsWith( "Build" ) )
+					continue;
+				Directory.CreateDirectory( Path.GetDirectoryName( Path.Combine( project, relative ) ) );
+				File.Copy( file, Path.Combine( project, relative ) );
+			}
+			return project;
+		}
+
+
+		/// <summary>Runs the stand-in editor on the project with the script's lines as its input; returns its output.</summary>
+		public static string run( string project, string script, params string[] arguments )
+		{
+			var info = new ProcessStartInfo( "dotnet" ) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			info.ArgumentList.Add( Path.Combine( root, "stubs", "UnityEditor", "bin", _configuration, "net10.0", "UnityEditor.dll" ) );
+			info.ArgumentList.Add( "-projectPath" );
+			info.ArgumentList.Add( project );
+			foreach( var argument in arguments )
+				info.ArgumentList.Add( argument );
+			info.Environment["PLUGIN_SERVICE_URL"] = Store.server.baseUrl;
+			info.Environment["PLUGIN_SERVICE_SECRET"] = Store.secret;
+			info.Environment["HOME"] = Path.GetDirectoryName( project );
+			info.Environment["XDG_DESKTOP_DIR"] = Path.Combine( Path.GetDirectoryName( project ), "Desktop" );
+
+			using( var process = Process.Start( info ) )
+			{
+				var error = process.StandardError.ReadToEndAsync();
+				process.StandardInput.Write( script.Replace( "; ", "\n" ) + "\nquit\n" );
+				process.StandardInput.Close();
+				var output = process.StandardOutput.ReadToEndAsync();
+				Assert.True( process.WaitForExit( 120000 ), "the stand-in editor did not quit" );
+				return output.Result + error.Result;
+			}
+		}
+
+
+		public static string read( string project, string relativePath )
+		{
+			return File.ReadAllText( Path.Combine( project, relativePath ) );
+		}
+	}
+
+
+	static class Store
+	{
+		public const string secret = "dGVzdHMtc2hhcmVkLXNlY3JldC0yNGI=";
+		public static readonly StringWriter log = new StringWriter();
+		public static readonly string dataFolder = Path.Combine( Path.GetTempPath(), "MelviZa.Tests", "store-" + Guid.NewGuid().ToString( "N" ) );
+		public static readonly StoreServer server = start();
+
+
+		static StoreServer start()
+		{
+			foreach( var file in Directory.GetFiles( Path.Combine( StandIn.root, "stubs", "Store", "data" ), "*", SearchOption.AllDirectories ) )
+			{
+				var target = Path.Combine( dataFolder, Path.GetRelativePath( Path.Combine( StandIn.root, "stubs", "Store", "data" ), file ) );
+				Directory.CreateDirectory( Path.GetDirectoryName( target ) );
+				File.Copy( file, target );
+			}
+
+			var listener = new TcpListener( IPAddress.Loopback, 0 );
+			listener.Start();
+			var port = ( (IPEndPoint)listener.LocalEndpoint ).Port;
+			listener.Stop();
+
+			Console.SetOut( TextWriter.Synchronized( log ) );
+			var store = new StoreServer( port, secret, dataFolder );
+			store.start();
+			// the plug-in's own settings, for the in-process tests
+			Environment.SetEnvironmentVariable( "PLUGIN_SERVICE_URL", store.baseUrl );
+			Environment.SetEnvironmentVariable( "PLUGIN_SERVICE_SECRET", secret );
+			return store;
+		}
+
+
+		/// <summary>Opens the verification link that the store printed for the email, as the user does.</summary>
+		public static void verify( string email )
+		{
+			var link = Regex.Matches( log.ToString(), "Verification link for " + Regex.Escape( email ) + ": (\\S+)" ).Last().Groups[1].Value;
+			using( var client = new HttpClient() )
+				Assert.Contains( "verified", client.GetStringAsync( link ).Result );
+		}
+
+
+		/// <summary>A new account made through the Plugin Manager, verified unless asked not to.</summary>
+		public static string account( string project, string email, bool verified = true )
+		{
+			var output = StandIn.run( project, StandIn.menu + "Plugin Manager...; wait; type 1 " + email + "; type 2 secret1; click 4" );
+			Assert.Contains( "Account Created", output );
+			if( verified )
+				verify( email );
+			return email;
+		}
+	}
+}
