@@ -1,17 +1,14 @@
 /*
  * Test helpers: a fresh copy of the sample project per test, the stand-in editor run on it as a
  * user runs it (a command script on standard input), and one store stand-in for the whole run
- * that the settings PLUGIN_SERVICE_URL / PLUGIN_SERVICE_SECRET point at.
+ * that the settings PLUGIN_SERVICE_URL / PLUGIN_SERVICE_SECRET of each run point at.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using StoreStandIn;
 using Xunit;
 
@@ -88,52 +85,19 @@ namespace MelviZa.Tests
 	static class Store
 	{
 		public const string secret = "dGVzdHMtc2hhcmVkLXNlY3JldC0yNGI=";
-		public static readonly StringWriter log = new StringWriter();
-		public static readonly string dataFolder = Path.Combine( Path.GetTempPath(), "MelviZa.Tests", "store-" + Guid.NewGuid().ToString( "N" ) );
 		public static readonly StoreServer server = start();
 
 
 		static StoreServer start()
 		{
-			foreach( var file in Directory.GetFiles( Path.Combine( StandIn.root, "stubs", "Store", "data" ), "*", SearchOption.AllDirectories ) )
-			{
-				var target = Path.Combine( dataFolder, Path.GetRelativePath( Path.Combine( StandIn.root, "stubs", "Store", "data" ), file ) );
-				Directory.CreateDirectory( Path.GetDirectoryName( target ) );
-				File.Copy( file, target );
-			}
-
 			var listener = new TcpListener( IPAddress.Loopback, 0 );
 			listener.Start();
 			var port = ( (IPEndPoint)listener.LocalEndpoint ).Port;
 			listener.Stop();
 
-			Console.SetOut( TextWriter.Synchronized( log ) );
-			var store = new StoreServer( port, secret, dataFolder );
+			var store = new StoreServer( port, secret, Path.Combine( StandIn.root, "stubs", "Store", "data" ) );
 			store.start();
-			// the plug-in's own settings, for the in-process tests
-			Environment.SetEnvironmentVariable( "PLUGIN_SERVICE_URL", store.baseUrl );
-			Environment.SetEnvironmentVariable( "PLUGIN_SERVICE_SECRET", secret );
 			return store;
-		}
-
-
-		/// <summary>Opens the verification link that the store printed for the email, as the user does.</summary>
-		public static void verify( string email )
-		{
-			var link = Regex.Matches( log.ToString(), "Verification link for " + Regex.Escape( email ) + ": (\\S+)" ).Last().Groups[1].Value;
-			using( var client = new HttpClient() )
-				Assert.Contains( "verified", client.GetStringAsync( link ).Result );
-		}
-
-
-		/// <summary>A new account made through the Plugin Manager, verified unless asked not to.</summary>
-		public static string account( string project, string email, bool verified = true )
-		{
-			var output = StandIn.run( project, StandIn.menu + "Plugin Manager...; wait; type 1 " + email + "; type 2 secret1; click 4" );
-			Assert.Contains( "Account Created", output );
-			if( verified )
-				verify( email );
-			return email;
 		}
 	}
 }
