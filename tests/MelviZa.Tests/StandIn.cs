@@ -84,7 +84,7 @@ namespace MelviZa.Tests
 
 	static class Store
 	{
-		public const string secret = "dGVzdHMtc2hhcmVkLXNlY3JldC0yNGI=";
+		public const string secret = "dGVzdHMtc2hhcmVkLXNlY3JldC0yNGJ5";
 		public static readonly StoreServer server = start();
 
 

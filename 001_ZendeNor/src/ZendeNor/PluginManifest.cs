@@ -43,7 +43,7 @@ namespace ZendeNor
 				try
 				{
 					var destination = Path.Combine( Path.GetTempPath(), pluginName.Replace( " ", string.Empty ) + ".unitypackage" );
-					PluginManagerWizard.fetchUnitypackage( link, destination, "Fetching " + pluginName + "...", true );
+					PluginManagerWizard.fetchUnitypackage( ServiceSettings.url( link ), destination, "Fetching " + pluginName + "...", true );
 				}
 				catch( Exception e )
 				{
