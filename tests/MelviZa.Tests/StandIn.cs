@@ -8,7 +8,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Http;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using StoreStandIn;
 using Xunit;
 
@@ -58,10 +60,9 @@ namespace MelviZa.Tests
 			info.ArgumentList.Add( project );
 			foreach( var argument in arguments )
 				info.ArgumentList.Add( argument );
-			info.Environment["PLUGIN_SERVICE_URL"] = Store.server.baseUrl;
+			info.Environment["PLUGIN_SERVICE_URL"] = Store.serviceUrl ?? Store.server.baseUrl;
 			info.Environment["PLUGIN_SERVICE_SECRET"] = Store.secret;
 			info.Environment["HOME"] = Path.GetDirectoryName( project );
-			info.Environment["XDG_DESKTOP_DIR"] = Path.Combine( Path.GetDirectoryName( project ), "Desktop" );
 
 			using( var process = Process.Start( info ) )
 			{
@@ -85,19 +86,65 @@ namespace MelviZa.Tests
 	static class Store
 	{
 		public const string secret = "dGVzdHMtc2hhcmVkLXNlY3JldC0yNGJ5";
-		public static readonly StoreServer server = start();
+		public const string password = "secret123";
+		static readonly StringWriter _log = new StringWriter();
+		public static readonly StoreServer server = start( Path.Combine( StandIn.root, "stubs", "Store", "data" ) );
+		/// <summary>When set, the editor runs talk to this address instead of the shared stand-in.</summary>
+		public static string serviceUrl;
 
 
-		static StoreServer start()
+		/// <summary>Opens the link that the stand-in printed for the email's account.</summary>
+		public static void verify( string email )
 		{
+			string log;
+			lock( _log )
+				log = _log.ToString();
+			var link = Regex.Match( log, "Verification link for " + Regex.Escape( email ) + ": (\\S+)" ).Groups[1].Value;
+			using( var client = new HttpClient() )
+				client.GetStringAsync( link ).Wait();
+		}
+
+
+		/// <summary>Creates a verified account through the Plugin Manager on the project; returns its email.</summary>
+		public static string account( string project )
+		{
+			var email = Guid.NewGuid().ToString( "N" ) + "@example.com";
+			StandIn.run( project, "run 12; wait 2; type 1 " + email + "; type 2 " + password + "; click 4" );
+			verify( email );
+			return email;
+		}
+
+
+		/// <summary>The script that opens the Plugin Manager and logs in with Enter.</summary>
+		public static string login( string email )
+		{
+			return "run 12; wait 2; type 1 " + email + "; type 2 " + password + "; enter; wait 2";
+		}
+
+
+		public static StoreServer start( string dataFolder )
+		{
+			if( !( Console.Out is StoreLog ) )
+				Console.SetOut( new StoreLog() );
+
 			var listener = new TcpListener( IPAddress.Loopback, 0 );
 			listener.Start();
 			var port = ( (IPEndPoint)listener.LocalEndpoint ).Port;
 			listener.Stop();
 
-			var store = new StoreServer( port, secret, Path.Combine( StandIn.root, "stubs", "Store", "data" ) );
+			var store = new StoreServer( port, secret, dataFolder );
 			store.start();
 			return store;
+		}
+
+
+		class StoreLog : StringWriter
+		{
+			public override void WriteLine( string value )
+			{
+				lock( _log )
+					_log.WriteLine( value );
+			}
 		}
 	}
 }
