@@ -80,5 +80,22 @@ namespace MelviZa.Tests
 			Assert.Contains( "UIHelper.initialize", StandIn.read( project, "MetroPlayerBuild/SampleProject/App.xaml.cs" ) );
 			Assert.True( File.Exists( Path.Combine( project, "MetroPlayerBuild/SampleProject/P31MetroEssentials.dll" ) ) );
 		}
+
+
+		[Fact]
+		public void metaGuidsAreRewrittenOnlyAfterYesAndOnlyOnce()
+		{
+			var project = StandIn.newProject();
+			var meta = Path.Combine( project, "Assets/Plugins/P31RestKit.dll.meta" );
+			var original = File.ReadAllText( meta );
+			StandIn.run( project, StandIn.menu + "Rewrite .meta file GUIDs for Unity 5; n" );
+			Assert.Equal( original, File.ReadAllText( meta ) );
+
+			var output = StandIn.run( project, StandIn.menu + "Rewrite .meta file GUIDs for Unity 5; y; " + StandIn.menu + "Rewrite .meta file GUIDs for Unity 5; y" );
+			var guid = ZendeNor.GuidUtility.Create( ZendeNor.GuidUtility.UrlNamespace, "Assets/Plugins/P31RestKit.dll" ).ToString( "N" );
+			Assert.Equal( '5', guid[12] );
+			Assert.Contains( "guid: " + guid, File.ReadAllText( meta ) );
+			Assert.Equal( 1, output.Split( "file: Assets/Plugins/P31RestKit.dll" ).Length - 1 );
+		}
 	}
 }
