@@ -38,7 +38,7 @@ namespace MelviZa.Tests
 		public void createAccountRefusesBadInputLocallyAndASecondAccountForTheEmail()
 		{
 			var project = StandIn.newProject();
-			var email = Guid.NewGuid().ToString( "N" ) + "@example.com";
+			var email = Store.newEmail();
 			var output = StandIn.run( project, "run 12; wait 2; type 1 nobody; type 2 " + Store.password + "; click 4; type 1 " + email + "; type 2 abc; click 4; type 2 " + Store.password + "; click 4; type 2 " + Store.password + "; click 4" );
 			Assert.Contains( "You must enter a valid email address", output );
 			Assert.Contains( "Your password is too short", output );
@@ -52,7 +52,7 @@ namespace MelviZa.Tests
 		public void loginNeedsAVerifiedEmailAndTheRightPasswordAndLogoutReturns()
 		{
 			var project = StandIn.newProject();
-			var email = Guid.NewGuid().ToString( "N" ) + "@example.com";
+			var email = Store.newEmail();
 			var output = StandIn.run( project, "run 12; wait 2; type 1 " + email + "; type 2 " + Store.password + "; click 4; type 2 " + Store.password + "; click 3; wait 2" );
 			Assert.Contains( "You have not verified your email address", output );
 
@@ -130,10 +130,9 @@ namespace MelviZa.Tests
 		[Fact]
 		public void newerToolsVersionWarnsOnceInEightHours()
 		{
-			var data = Path.Combine( Path.GetTempPath(), "MelviZa.Tests", Guid.NewGuid().ToString( "N" ) );
-			Directory.CreateDirectory( data );
-			File.WriteAllText( Path.Combine( data, "menuItemVersion.txt" ), "9.0.0.0" );
 			var project = StandIn.newProject();
+			var data = Directory.CreateDirectory( Path.Combine( Path.GetDirectoryName( project ), "StoreData" ) ).FullName;
+			File.WriteAllText( Path.Combine( data, "menuItemVersion.txt" ), "9.0.0.0" );
 			using( var store = Store.start( data ) )
 			{
 				Store.serviceUrl = store.baseUrl;
@@ -155,7 +154,7 @@ namespace MelviZa.Tests
 		{
 			Environment.SetEnvironmentVariable( "PLUGIN_SERVICE_URL", Store.server.baseUrl );
 			Environment.SetEnvironmentVariable( "PLUGIN_SERVICE_SECRET", Store.secret );
-			var email = Guid.NewGuid().ToString( "N" ) + "@example.com";
+			var email = Store.newEmail();
 			LoginResponse login = null;
 			string updated = "pending", refused = "pending";
 

@@ -105,10 +105,17 @@ namespace MelviZa.Tests
 		}
 
 
+		/// <summary>An email address that no account has yet.</summary>
+		public static string newEmail()
+		{
+			return Guid.NewGuid().ToString( "N" ) + "@example.com";
+		}
+
+
 		/// <summary>Creates a verified account through the Plugin Manager on the project; returns its email.</summary>
 		public static string account( string project )
 		{
-			var email = Guid.NewGuid().ToString( "N" ) + "@example.com";
+			var email = newEmail();
 			StandIn.run( project, "run 12; wait 2; type 1 " + email + "; type 2 " + password + "; click 4" );
 			verify( email );
 			return email;
