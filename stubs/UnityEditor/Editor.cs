@@ -293,9 +293,10 @@ namespace UnityEditor
 					StandInEditor.invoke( method );
 			}
 
+			// the callbacks get the location as the caller gave it, relative or not
 			var callbacks = StandInEditor.methodsWith<Callbacks.PostProcessBuildAttribute>();
 			foreach( var method in callbacks.OrderBy( m => m.GetCustomAttributes( typeof( Callbacks.PostProcessBuildAttribute ), false ).Cast<Callbacks.PostProcessBuildAttribute>().First().callbackOrder ) )
-				StandInEditor.invoke( method, target, location );
+				StandInEditor.invoke( method, target, locationPathName );
 
 			Console.WriteLine( "Build finished: " + location );
 			return string.Empty;

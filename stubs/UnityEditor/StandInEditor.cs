@@ -270,7 +270,7 @@ namespace UnityEditor
 				var group = EditorUserBuildSettings.selectedBuildTargetGroup;
 				target = group == BuildTargetGroup.Android ? BuildTarget.Android : group == BuildTargetGroup.Metro ? BuildTarget.MetroPlayer : BuildTarget.iOS;
 			}
-			var location = args.Skip( hasTarget ? 1 : 0 ).FirstOrDefault() ?? target.ToString() + ( target == BuildTarget.Android ? ".apk" : "Build" );
+			var location = args.Skip( hasTarget ? 1 : 0 ).FirstOrDefault() ?? Path.Combine( projectPath, target.ToString() + ( target == BuildTarget.Android ? ".apk" : "Build" ) );
 			BuildPipeline.BuildPlayer( new[] { "Assets/Scene0.unity" }, location, target, BuildOptions.None );
 		}
 
@@ -285,7 +285,11 @@ namespace UnityEditor
 			foreach( var window in EditorWindow.open.ToList() )
 			{
 				ImGui.output.AppendLine( "--- window: " + window.title + " ---" );
+				ImGui.openGroups = 0;
 				window.call( "OnGUI" );
+				// Unity reports a pass that leaves a Begin call without its End
+				if( ImGui.openGroups != 0 )
+					Debug.LogError( "GUI Error: Invalid GUILayout state in " + window.title + " view. Every layout Begin call needs its End call." );
 			}
 			ImGui.clickControl = -1;
 			ImGui.typeControl = -1;
@@ -323,7 +327,7 @@ namespace UnityEditor
 		/// <summary>
 		/// Copies the stand-in player output kept beside this program into the build location,
 		/// unless it is there already. The Windows Store project's folder and csproj take the
-		/// product's name; the Android player is an empty .apk.
+		/// product's name without its spaces; the Android player is an empty .apk.
 		/// </summary>
 		internal static void copyPlayer( BuildTarget target, string location )
 		{
@@ -339,7 +343,7 @@ namespace UnityEditor
 			var source = Path.Combine( AppContext.BaseDirectory, "Players", target.ToString() );
 			foreach( var file in Directory.GetFiles( source, "*", SearchOption.AllDirectories ) )
 			{
-				var relative = Path.GetRelativePath( source, file ).Replace( "Product", PlayerSettings.productName );
+				var relative = Path.GetRelativePath( source, file ).Replace( "Product", PlayerSettings.productName.Replace( " ", string.Empty ) );
 				Directory.CreateDirectory( Path.GetDirectoryName( Path.Combine( location, relative ) ) );
 				File.Copy( file, Path.Combine( location, relative ) );
 			}

@@ -78,12 +78,14 @@ namespace UnityEditor
 			if( ImGui.disabledDepth == 0 )
 				_groups.Clear();
 			_groups.Push( disabled );
+			ImGui.openGroups++;
 			if( disabled )
 				ImGui.disabledDepth++;
 		}
 
 		public static void EndDisabledGroup()
 		{
+			ImGui.openGroups--;
 			if( _groups.Count > 0 && _groups.Pop() )
 				ImGui.disabledDepth--;
 		}
@@ -94,12 +96,12 @@ namespace UnityEditor
 	{
 		static string _label;
 
-		public static void BeginVertical() { }
-		public static void EndVertical() { }
-		public static void BeginHorizontal() { }
-		public static void EndHorizontal() { }
-		public static Vector2 BeginScrollView( Vector2 scrollPosition, params GUILayoutOption[] options ) { return scrollPosition; }
-		public static void EndScrollView() { }
+		public static void BeginVertical() { ImGui.openGroups++; }
+		public static void EndVertical() { ImGui.openGroups--; }
+		public static void BeginHorizontal() { ImGui.openGroups++; }
+		public static void EndHorizontal() { ImGui.openGroups--; }
+		public static Vector2 BeginScrollView( Vector2 scrollPosition, params GUILayoutOption[] options ) { ImGui.openGroups++; return scrollPosition; }
+		public static void EndScrollView() { ImGui.openGroups--; }
 
 
 		public static void LabelField( string label, params GUILayoutOption[] options )

@@ -75,6 +75,8 @@ namespace UnityEngine
 		internal static string focusedName;
 		internal static string nextName;
 		internal static int disabledDepth;
+		/// <summary>Layout and disabled groups begun and not yet ended in the current window's OnGUI.</summary>
+		internal static int openGroups;
 
 
 		internal static void beginPass( Event e )
@@ -148,8 +150,8 @@ namespace UnityEngine
 
 	public static class GUILayout
 	{
-		public static void BeginHorizontal( GUIStyle style, params GUILayoutOption[] options ) { }
-		public static void EndHorizontal() { }
+		public static void BeginHorizontal( GUIStyle style, params GUILayoutOption[] options ) { ImGui.openGroups++; }
+		public static void EndHorizontal() { ImGui.openGroups--; }
 		public static void FlexibleSpace() { }
 		public static void Space( float pixels ) { }
 

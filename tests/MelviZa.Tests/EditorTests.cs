@@ -61,11 +61,12 @@ namespace MelviZa.Tests
 		public void iosBuildFillsTheXcodeProject()
 		{
 			var project = StandIn.newProject();
-			StandIn.run( project, "build iOS" );
+			StandIn.run( project, "build iOS iOSBuild" );
 			var pbx = StandIn.read( project, "iOSBuild/Unity-iPhone.xcodeproj/project.pbxproj" );
 			Claunia.PropertyList.PropertyListParser.Parse( Path.Combine( project, "iOSBuild/Unity-iPhone.xcodeproj/project.pbxproj" ) );
 			Assert.Contains( "SharingPlugin.m", pbx );
 			Assert.Contains( "-fno-objc-arc", pbx );
+			Assert.Contains( "\"path\" = \"../../Assets/Editor/Prime31/Sharing/SharingResources.bundle\"", pbx );
 			Assert.Contains( "\"CLANG_ENABLE_MODULES\" = \"YES\"", pbx );
 			Assert.Contains( "NSCameraUsageDescription", StandIn.read( project, "iOSBuild/Info.plist" ) );
 		}
@@ -74,11 +75,11 @@ namespace MelviZa.Tests
 		[Fact]
 		public void metroBuildEditsTheVisualStudioProject()
 		{
-			var project = StandIn.newProject();
+			var project = StandIn.newProject( "Sample Game" );
 			StandIn.run( project, "build MetroPlayer" );
-			Assert.Contains( "internetClient", StandIn.read( project, "MetroPlayerBuild/SampleProject/Package.appxmanifest" ) );
-			Assert.Contains( "UIHelper.initialize", StandIn.read( project, "MetroPlayerBuild/SampleProject/App.xaml.cs" ) );
-			Assert.True( File.Exists( Path.Combine( project, "MetroPlayerBuild/SampleProject/P31MetroEssentials.dll" ) ) );
+			Assert.Contains( "internetClient", StandIn.read( project, "MetroPlayerBuild/SampleGame/Package.appxmanifest" ) );
+			Assert.Contains( "UIHelper.initialize", StandIn.read( project, "MetroPlayerBuild/SampleGame/App.xaml.cs" ) );
+			Assert.True( File.Exists( Path.Combine( project, "MetroPlayerBuild/SampleGame/P31MetroEssentials.dll" ) ) );
 		}
 
 

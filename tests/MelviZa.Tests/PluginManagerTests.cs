@@ -44,6 +44,7 @@ namespace MelviZa.Tests
 			Assert.Contains( "Your password is too short", output );
 			Assert.Contains( "Account Created", output );
 			Assert.Contains( "There was a problem creating the user account", output );
+			Assert.DoesNotContain( "Invalid GUILayout state", output );
 			Assert.Contains( email, StandIn.read( project, "Library/EditorPrefs.json" ) );
 		}
 
@@ -53,7 +54,9 @@ namespace MelviZa.Tests
 		{
 			var project = StandIn.newProject();
 			var email = Store.newEmail();
-			var output = StandIn.run( project, "run 12; wait 2; type 1 " + email + "; type 2 " + Store.password + "; click 4; type 2 " + Store.password + "; click 3; wait 2" );
+			var output = StandIn.run( project, "run 12; wait 2; click 3; type 1 " + email + "; type 2 " + Store.password + "; click 4; type 2 " + Store.password + "; click 3; wait 2" );
+			Assert.Contains( "You must enter a valid email address", output );
+			Assert.DoesNotContain( "Invalid GUILayout state", output );
 			Assert.Contains( "You have not verified your email address", output );
 
 			Store.verify( email );
@@ -72,7 +75,9 @@ namespace MelviZa.Tests
 		{
 			var project = StandIn.newProject();
 			var email = Store.account( project );
-			var output = StandIn.run( project, "run 12; wait 2; type 1 " + email + "; click 5; wait 2; type 1 unknown@example.com; click 5; wait 2" );
+			var output = StandIn.run( project, "run 12; wait 2; type 1 nobody; click 5; type 1 " + email + "; click 5; wait 2; type 1 unknown@example.com; click 5; wait 2" );
+			Assert.Contains( "You must enter a valid email address", output );
+			Assert.DoesNotContain( "Invalid GUILayout state", output );
 			Assert.Contains( "A link was sent to your email address", output );
 			Assert.Contains( "There was a problem resetting your password", output );
 		}

@@ -35,10 +35,10 @@ namespace MelviZa.Tests
 
 
 		/// <summary>A copy of stubs/SampleProject in a new temp folder, without what builds leave there.</summary>
-		public static string newProject()
+		public static string newProject( string name = "SampleProject" )
 		{
 			var source = Path.Combine( root, "stubs", "SampleProject" );
-			var project = Path.Combine( Path.GetTempPath(), "MelviZa.Tests", Guid.NewGuid().ToString( "N" ), "SampleProject" );
+			var project = Path.Combine( Path.GetTempPath(), "MelviZa.Tests", Guid.NewGuid().ToString( "N" ), name );
 			foreach( var file in Directory.GetFiles( source, "*", SearchOption.AllDirectories ) )
 			{
 				var relative = Path.GetRelativePath( source, file );

@@ -84,7 +84,8 @@ namespace ZendeNor
 		static void prepAppXamlFile( string pathToBuiltProject )
 		{
 			var matcher = "Prime31.MetroHelpers.UIHelper.initialize( ( action ) => appCallbacks.InvokeOnAppThread( () => action(), false ) );";
-			var appXamlPath = Path.Combine( pathToBuiltProject, PlayerSettings.productName + "/App.xaml.cs" );
+			// the output folder drops the spaces of the product name, as handleDllHacks notes
+			var appXamlPath = Path.Combine( pathToBuiltProject, PlayerSettings.productName.Replace( " ", string.Empty ) + "/App.xaml.cs" );
 			if( File.Exists( appXamlPath ) )
 			{
 				var needsEditing = true;

@@ -41,8 +41,9 @@ namespace ZendeNor
 		private string _loadingText = "Loading...";
 		private AccountWizardState _state = AccountWizardState.Loading;
 		/// <summary>
-		/// True while a create, login or reset request is pending. It disables the whole login form
-		/// and is cleared inside each request callback.
+		/// True while a create, login, reset or purchased plugin list request is pending. It disables
+		/// the whole login form, shows the loading label of the purchased tab and is cleared inside
+		/// each request callback.
 		/// </summary>
 		private bool _busyWithRequest;
 		/// <summary>
@@ -185,18 +186,22 @@ namespace ZendeNor
 			GUILayout.Space( 40 );
 
 			// The same checks are repeated for each button; a failed check shows a dialog and
-			// leaves this pass early.
+			// leaves this pass early, ending the groups that are still open.
 			if( GUILayout.Button( "Login" ) || shouldLoginNow )
 			{
 				if( _email.Length == 0 || !_email.Contains( "@" ) )
 				{
 					EditorUtility.DisplayDialog( "Error", "You must enter a valid email address", "Close" );
+					EditorGUILayout.EndVertical();
+					EditorGUI.EndDisabledGroup();
 					return;
 				}
 
 				if( _password.Length < 5 )
 				{
 					EditorUtility.DisplayDialog( "Error", "Your password is too short. It must be at least 5 characters.", "Close" );
+					EditorGUILayout.EndVertical();
+					EditorGUI.EndDisabledGroup();
 					return;
 				}
 
@@ -217,12 +222,18 @@ namespace ZendeNor
 				if( _email.Length == 0 || !_email.Contains( "@" ) )
 				{
 					EditorUtility.DisplayDialog( "Error", "You must enter a valid email address", "Close" );
+					EditorGUILayout.EndHorizontal();
+					EditorGUILayout.EndVertical();
+					EditorGUI.EndDisabledGroup();
 					return;
 				}
 
 				if( _password.Length < 5 )
 				{
 					EditorUtility.DisplayDialog( "Error", "Your password is too short. It must be at least 5 characters.", "Close" );
+					EditorGUILayout.EndHorizontal();
+					EditorGUILayout.EndVertical();
+					EditorGUI.EndDisabledGroup();
 					return;
 				}
 
@@ -235,6 +246,9 @@ namespace ZendeNor
 				if( _email.Length == 0 || !_email.Contains( "@" ) )
 				{
 					EditorUtility.DisplayDialog( "Error", "You must enter a valid email address", "Close" );
+					EditorGUILayout.EndHorizontal();
+					EditorGUILayout.EndVertical();
+					EditorGUI.EndDisabledGroup();
 					return;
 				}
 
@@ -637,6 +651,7 @@ namespace ZendeNor
 			this.maxSize = new Vector2( 900, 800 );
 
 			_state = AccountWizardState.Plugins;
+			_busyWithRequest = true;
 			Repaint();
 
 			ParseClient.getPluginList( _userInfo.objectId, ( error, pluginList ) =>

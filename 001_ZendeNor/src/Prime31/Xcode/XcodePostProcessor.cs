@@ -59,9 +59,9 @@ namespace Prime31.Xcode
 			if( !Path.IsPathRooted( _pathToBuiltProject ) )
 			{
 				UnityEngine.Debug.LogWarning( "found a non-rooted path to the built Xcode project. Attempting to make it absolute now. path: " + _pathToBuiltProject );
-				// dataPath ends in /Assets, so removing that segment leaves the Unity project
-				// folder, which the relative path is appended to.
-				_pathToBuiltProject = UnityEngine.Application.dataPath.Replace( "/Assets", string.Empty ) + _pathToBuiltProject;
+				// dataPath ends in /Assets, so removing 'Assets' leaves the Unity project folder
+				// with its '/', which the relative path is appended to.
+				_pathToBuiltProject = UnityEngine.Application.dataPath.Substring( 0, UnityEngine.Application.dataPath.Length - "Assets".Length ) + _pathToBuiltProject;
 			}
 
 			// set up some pathing
@@ -73,6 +73,8 @@ namespace Prime31.Xcode
 			// addSourceFile.
 			_isUnity5 = UnityEngine.Application.unityVersion.StartsWith( "5" );
 
+			_enableHighDetailLogs = enableHighDetailLogsForNewBuildSystem;
+
 			// if we are on Windows force We AddAllFilesIntoXcodeProject
 			if( UnityEngine.Application.platform == UnityEngine.RuntimePlatform.WindowsEditor )
 			{
@@ -83,7 +85,6 @@ namespace Prime31.Xcode
 			}
 
 			_shouldCopyFilesIntoXcodeProject = shouldCopyFilesIntoXcodeProject;
-			_enableHighDetailLogs = enableHighDetailLogsForNewBuildSystem;
 		}
 
 
@@ -480,8 +481,13 @@ namespace Prime31.Xcode
 		{
 			logHigh( "adding bundle: " + Path.GetFileName( bundlePath ) );
 
+			// if AddAllFilesIntoXcodeProject is false we need to massage the path
+			var bundleRef = makePathRelativeToXcodeProject( bundlePath );
+			if( !_shouldCopyFilesIntoXcodeProject )
+				bundleRef = "../" + bundleRef;
+
 			// AddFile returns a File and AddFileToBuild returns a Build File
-			var fileGuid = _project.AddFile( makePathRelativeToXcodeProject( bundlePath ), pluginFolderName + "/" + Path.GetFileName( bundlePath ) );
+			var fileGuid = _project.AddFile( bundleRef, pluginFolderName + "/" + Path.GetFileName( bundlePath ) );
 			_project.AddFileToBuild( _targetGuids, fileGuid, null );
 		}
 

@@ -43,7 +43,7 @@ namespace UE.Xcode
 		/// <summary>
 		/// Makes the build path end in "/", which makePathRelativeToXcodeProject needs so that Uri
 		/// treats it as a folder. A non-rooted path gets the project root (dataPath without
-		/// "/Assets") put in front of it.
+		/// "Assets", so ending in "/") put in front of it.
 		/// </summary>
 		public XcodePostProcessor( string pathToBuiltProject, bool enableHighDetailLogsForNewBuildSystem, bool shouldCopyFilesIntoXcodeProject )
 		{
@@ -55,7 +55,7 @@ namespace UE.Xcode
 			if( !Path.IsPathRooted( _pathToBuiltProject ) )
 			{
 				Debug.LogWarning( "found a non-rooted path to the built Xcode project. Attempting to make it absolute now. path: " + _pathToBuiltProject );
-				_pathToBuiltProject = Application.dataPath.Replace( "/Assets", string.Empty ) + _pathToBuiltProject;
+				_pathToBuiltProject = Application.dataPath.Substring( 0, Application.dataPath.Length - "Assets".Length ) + _pathToBuiltProject;
 			}
 
 			// setup our paths
@@ -67,6 +67,8 @@ namespace UE.Xcode
 			// addSourceFile sets ARC compiler flags.
 			_isUnity5 = Application.unityVersion.StartsWith( "5" );
 
+			_enableHighDetailLogs = enableHighDetailLogsForNewBuildSystem;
+
 			// we need to copy files into the project folder if we are on windows because Unity puts us into an alleged folder on Win but the project is actually 1 level up
 			if( Application.platform == RuntimePlatform.WindowsEditor )
 			{
@@ -77,9 +79,6 @@ namespace UE.Xcode
 			}
 
 			_shouldCopyFilesIntoXcodeProject = shouldCopyFilesIntoXcodeProject;
-			// This is set last, so the logHigh call above runs while the flag is still false and
-			// prints nothing.
-			_enableHighDetailLogs = enableHighDetailLogsForNewBuildSystem;
 		}
 
 
@@ -474,9 +473,13 @@ namespace UE.Xcode
 		{
 			logHigh( "adding bundle: " + Path.GetFileName( bundlePath ) );
 
-			// Bundles only get a file reference and target membership, and their path is used
-			// without the "../" prefix that the other add methods apply.
-			var fileGuid = _project.AddFile( makePathRelativeToXcodeProject( bundlePath ), pluginFolderName + "/" + Path.GetFileName( bundlePath ) );
+			// Bundles only get a file reference and target membership; like the other add methods,
+			// uncopied ones get the "../" prefix.
+			var relativePath = makePathRelativeToXcodeProject( bundlePath );
+			if( !_shouldCopyFilesIntoXcodeProject )
+				relativePath = "../" + relativePath;
+
+			var fileGuid = _project.AddFile( relativePath, pluginFolderName + "/" + Path.GetFileName( bundlePath ) );
 			foreach( var guid in _targetGuids )
 			{
 				_project.AddFileToBuild( guid, fileGuid );
