@@ -51,9 +51,9 @@ namespace MelviZa.Tests
 			project.ReadFromFile( file );
 			var targets = new[] { project.TargetGuidByName( Prime31.Xcode.PBXProject.GetUnityTargetName() ), project.TargetGuidByName( Prime31.Xcode.PBXProject.GetUnityTestTargetName() ) };
 
-			Assert.False( project.HasDlib( "libz.tbd" ) );
+			Assert.False( project.HasDylib( "libz.tbd" ) );
 			project.AddDylibToProject( targets, "libz.tbd" );
-			Assert.True( project.HasDlib( "libz.tbd" ) );
+			Assert.True( project.HasDylib( "libz.tbd" ) );
 			project.AddBuildProperty( targets, "OTHER_LDFLAGS", "-ObjC" );
 			project.AddBuildProperty( targets, "OTHER_LDFLAGS", "-ObjC" );
 			project.WriteToFile( file );

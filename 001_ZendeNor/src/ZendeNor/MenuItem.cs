@@ -61,7 +61,7 @@ namespace ZendeNor
 
 
 		[UnityEditor.MenuItem( MENU_ROOT + "Select all plugin demo folders...")]
-		private static void deletePluginDemoFolders()
+		private static void selectPluginDemoFolders()
 		{
 			// find anything in the Plugins dir that has the word "demo" *anywhere* in its path
 			var demoFolders = new List<string>();
@@ -301,11 +301,11 @@ namespace ZendeNor
 		#region iOS
 
 		private static string _postBuildCopyKey { get { return kPostBuildCopyKeyPrefix + PlayerSettings.productName; } }
-		private static string _dsymCopyKey { get { return kPostBuildDsymKeyPrefix + PlayerSettings.productName; } }
+		private static string _postBuildDsymKey { get { return kPostBuildDsymKeyPrefix + PlayerSettings.productName; } }
 		private static string _enableHighDetailLogsForNewBuildSystem { get { return kEnableHighDetailLogsForNewBuildSystem + PlayerSettings.productName; } }
 
 		private static bool shouldCopyFilesIntoXcodeProject { get { return EditorPrefs.GetBool( _postBuildCopyKey, false ); } set { EditorPrefs.SetBool( _postBuildCopyKey, value ); } }
-		private static bool shouldTurnOffDsymGenerationInXcodeProject { get { return EditorPrefs.GetBool( _dsymCopyKey, false ); } set { EditorPrefs.SetBool( _dsymCopyKey, value ); } }
+		private static bool shouldTurnOffDsymGenerationInXcodeProject { get { return EditorPrefs.GetBool( _postBuildDsymKey, false ); } set { EditorPrefs.SetBool( _postBuildDsymKey, value ); } }
 		private static bool enableHighDetailLogsForNewBuildSystem { get { return EditorPrefs.GetBool( _enableHighDetailLogsForNewBuildSystem, false );  } set { EditorPrefs.SetBool( _enableHighDetailLogsForNewBuildSystem, value ); } }
 
 
@@ -441,7 +441,7 @@ namespace ZendeNor
 
 
 		[UnityEditor.MenuItem( MENU_ROOT + NEW_POST_PROCESSOR_LOGS + "/Enable for Project", false, 24)]
-		static void copyEnableHighDetailLogsEnable()
+		static void enableHighDetailLogsEnable()
 		{
 			enableHighDetailLogsForNewBuildSystem = true;
 		}
@@ -454,7 +454,7 @@ namespace ZendeNor
 
 
 		[UnityEditor.MenuItem( MENU_ROOT + NEW_POST_PROCESSOR_LOGS + "/Disable for Project", false, 24)]
-		static void copyEnableHighDetailLogsDisable()
+		static void enableHighDetailLogsDisable()
 		{
 			enableHighDetailLogsForNewBuildSystem = false;
 		}

@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEditor;
 using UnityEditor.Callbacks;
 using UnityEngine;
-using ZendeNor;
 
 using BuildTarget = UnityEditor.BuildTarget;
 
@@ -28,10 +27,7 @@ namespace ZendeNor
 					if( !Directory.Exists( metroDir ) )
 						return;
 
-					var dllCount = Directory.GetFiles( metroDir, "P31*.dll" ).Where( p =>
-					                                                          {
-						return !p.Contains( "P31RestKit.dll" );
-					} ).Count();
+					var dllCount = Directory.GetFiles( metroDir, "P31*.dll" ).Where( p => !p.Contains( "P31RestKit.dll" ) ).Count();
 					if( dllCount == 0 )
 						return;
 

@@ -43,10 +43,10 @@ namespace ZendeNor
 				// The dashes are removed, so the 36-character GUID text becomes 32 hex digits.
 				string guidString = guid.ToString().Replace( "-", string.Empty );
 
-				string text = file + ".meta";
+				string metaFilePath = file + ".meta";
 				// The .meta file is expected to exist next to each file; ReadAllText throws if it
 				// doesn't, which ends the loop.
-				string content = File.ReadAllText(text);
+				string content = File.ReadAllText(metaFilePath);
 
 				// Every match is replaced; a warning is logged first when the old value differs.
 				content = guidRegex.Replace(content, delegate (Match m) {
@@ -63,7 +63,7 @@ namespace ZendeNor
 					return "guid: " + guidString;
 				});
 
-				File.WriteAllText(text, content);
+				File.WriteAllText(metaFilePath, content);
 			}
 		}
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Text;
 using System.Linq;
 using System.Collections.Generic;
-using ZendeNor;
 using UnityEngine;
 
 
@@ -112,10 +111,10 @@ namespace ZendeNor
 			request.method = "GET";
 			request.send( ( response, exception ) =>
 				{
-					string errorMesage = null;
+					string errorMessage = null;
 					if( exception != null )
 					{
-						errorMesage = exception.Message;
+						errorMessage = exception.Message;
 					}
 					else
 					{
@@ -134,7 +133,7 @@ namespace ZendeNor
 					}
 
 					// main thread can query the return content so just save it and let tick run the action
-					queueResponseAction( () => completionHandler( errorMesage ) );
+					queueResponseAction( () => completionHandler( errorMessage ) );
 				} );
 		}
 

@@ -84,7 +84,7 @@ namespace ZendeNor
 		public static List<PluginItem> fromList( List<object> list )
 		{
 			// Turn the result from the webservice into a list of plugins
-			var dictList = new List<PluginItem>();
+			var pluginList = new List<PluginItem>();
 			foreach( Dictionary<string,object> pluginDict in list )
 			{
 				try
@@ -92,7 +92,7 @@ namespace ZendeNor
 					var pluginItem = new PluginItem( pluginDict );
 
 					if( pluginItem.isValidPluginItem )
-						dictList.Add( pluginItem );
+						pluginList.Add( pluginItem );
 				}
 				catch( System.Exception e )
 				{
@@ -100,9 +100,9 @@ namespace ZendeNor
 				}
 			}
 
-			dictList = dictList.OrderBy( i => i.platform ).ToList();
+			pluginList = pluginList.OrderBy( i => i.platform ).ToList();
 
-			return dictList;
+			return pluginList;
 		}
 		
 

@@ -24,7 +24,7 @@ namespace ZendeNor
 		/// Used as both minSize and maxSize, so the window is fixed at 300 by 230 while loading or
 		/// logging in; logout and a failed plugin fetch put this size back.
 		/// </summary>
-		private static Vector2 LOGIN_SCREEEN_SIZE = new Vector2( 300f, 230 );
+		private static Vector2 LOGIN_SCREEN_SIZE = new Vector2( 300f, 230 );
 
 		/// <summary>
 		/// Loading moves to Login only when fetchConfig succeeds, and Login moves to Plugins only
@@ -97,8 +97,8 @@ namespace ZendeNor
 			var window = (PluginManagerWizard)EditorWindow.GetWindow( typeof( PluginManagerWizard ), false, "prime[31] Plugins", true );
 			if( window._state == AccountWizardState.Loading )
 			{
-				window.minSize = LOGIN_SCREEEN_SIZE;
-				window.maxSize = LOGIN_SCREEEN_SIZE;
+				window.minSize = LOGIN_SCREEN_SIZE;
+				window.maxSize = LOGIN_SCREEN_SIZE;
 
 				window.fetchConfig();
 			}
@@ -295,8 +295,8 @@ namespace ZendeNor
 				GUI.FocusControl( "EmailAddress" );
 				_state = AccountWizardState.Login;
 				_pluginItems.Clear();
-				minSize = LOGIN_SCREEEN_SIZE;
-				maxSize = LOGIN_SCREEEN_SIZE;
+				minSize = LOGIN_SCREEN_SIZE;
+				maxSize = LOGIN_SCREEN_SIZE;
 			}
 
 			if( GUILayout.Button( "Link Additional PayPal Account" ) )
@@ -658,8 +658,8 @@ namespace ZendeNor
 			{
 				if( error != null )
 				{
-					minSize = LOGIN_SCREEEN_SIZE;
-					maxSize = LOGIN_SCREEEN_SIZE;
+					minSize = LOGIN_SCREEN_SIZE;
+					maxSize = LOGIN_SCREEN_SIZE;
 					_state = AccountWizardState.Login;
 					EditorUtility.DisplayDialog( "Error Fetching Purchased Plugins", error, "Close" );
 				}

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using UnityEngine;
 using UnityEditor;
-using ZendeNor;
 
 
 namespace ZendeNor
@@ -92,16 +91,16 @@ namespace ZendeNor
 				return;
 			
 			// setup our filesystem paths
-			var metroDir = Path.Combine( Application.dataPath, "Plugins/WP8" );
-			if( !Directory.Exists( metroDir ) )
+			var winPhoneDir = Path.Combine( Application.dataPath, "Plugins/WP8" );
+			if( !Directory.Exists( winPhoneDir ) )
 				return;
 			
 			// grab all Prime31 dlls
-			var p31Dlls = Directory.GetFiles( metroDir, "*.dll.hack" ).Select( d => Path.GetFileName( d ) );
-			var metroAdsDlls = Directory.GetFiles( metroDir, "P31*.dll" ).Select( d => Path.GetFileName( d ) );
+			var hackedDlls = Directory.GetFiles( winPhoneDir, "*.dll.hack" ).Select( d => Path.GetFileName( d ) );
+			var p31Dlls = Directory.GetFiles( winPhoneDir, "P31*.dll" ).Select( d => Path.GetFileName( d ) );
 
-			var dlls = new System.Collections.Generic.List<string>( p31Dlls );
-			dlls.AddRange( metroAdsDlls );
+			var dlls = new System.Collections.Generic.List<string>( hackedDlls );
+			dlls.AddRange( p31Dlls );
 			
 			foreach( var dll in dlls )
 			{

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using UnityEditor;
 using UnityEngine;
-using ZendeNor;
 
 
 namespace ZendeNor

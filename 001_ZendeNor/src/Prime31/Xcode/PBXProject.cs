@@ -27,7 +27,7 @@ namespace Prime31.Xcode
 		}
 
 
-		public bool HasDlib( string dylib )
+		public bool HasDylib( string dylib )
 		{
 			return HasFileReference( "usr/lib/" + dylib );
 		}

@@ -97,8 +97,8 @@ namespace Prime31.Xcode
 			UnityEditor.EditorUtility.DisplayCancelableProgressBar( PROGRESS_BAR_TITLE, "Executing Examplesoft post processor", 0 );
 			try
 			{
-				var projMod = new XcodePostProcessor( pathToBuiltProject, enableHighDetailLogsForNewBuildSystem, shouldCopyFilesIntoXcodeProject );
-				projMod.process();
+				var postProcessor = new XcodePostProcessor( pathToBuiltProject, enableHighDetailLogsForNewBuildSystem, shouldCopyFilesIntoXcodeProject );
+				postProcessor.process();
 			}
 			catch( Exception exc )
 			{
@@ -505,13 +505,13 @@ namespace Prime31.Xcode
 
 
 		/// <summary>
-		/// A name that HasDlib already reports is skipped without a log, so a library listed by
+		/// A name that HasDylib already reports is skipped without a log, so a library listed by
 		/// several plugins is added once.
 		/// </summary>
 		private void addDylib( string dylib )
 		{
 			// vast majority of cases we wont double-add dylibs so check before adding it
-			if( !_project.HasDlib( dylib ) )
+			if( !_project.HasDylib( dylib ) )
 			{
 				logHigh( "adding dynamic library: " + dylib );
 				_project.AddDylibToProject( _targetGuids, dylib );

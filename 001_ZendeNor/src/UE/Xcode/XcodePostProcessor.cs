@@ -15,7 +15,6 @@ using System.IO;
 using UnityEngine;
 using UnityEditor;
 using UE.iOS.Xcode;
-using UE.Xcode;
 
 
 namespace UE.Xcode
@@ -121,11 +120,11 @@ namespace UE.Xcode
 			}
 
 
-			_project = new UE.iOS.Xcode.PBXProject();
+			_project = new PBXProject();
 			_project.ReadFromFile(_xcodeProjectFile);
 
-			var mainTargetGuid = _project.TargetGuidByName( UE.iOS.Xcode.PBXProject.GetUnityTargetName() );
-			var unityTestTargetGuid = _project.TargetGuidByName( UE.iOS.Xcode.PBXProject.GetUnityTestTargetName() );
+			var mainTargetGuid = _project.TargetGuidByName( PBXProject.GetUnityTargetName() );
+			var unityTestTargetGuid = _project.TargetGuidByName( PBXProject.GetUnityTestTargetName() );
 			// Including the test target keeps plugin code linking there too; each add call loops
 			// over both GUIDs.
 			_targetGuids = new string[] { mainTargetGuid, unityTestTargetGuid };
@@ -346,13 +345,13 @@ namespace UE.Xcode
 		/// </summary>
 		private void handlePlistAdditions( string pathToAdditionsFile )
 		{
-			var settingsPath = Path.Combine( _pathToBuiltProject, "Info.plist" );
+			var infoPlistPath = Path.Combine( _pathToBuiltProject, "Info.plist" );
 
 			PlistDocument srcPlist = new PlistDocument();
 			srcPlist.ReadFromFile( pathToAdditionsFile );
 
 			PlistDocument destPlist = new PlistDocument();
-			destPlist.ReadFromFile( settingsPath );
+			destPlist.ReadFromFile( infoPlistPath );
 
 			foreach( var pair in srcPlist.root.values )
 			{
@@ -383,7 +382,7 @@ namespace UE.Xcode
 			}
 
 			// Info.plist is written here, before the pbxproj.
-			destPlist.WriteToFile( settingsPath );
+			destPlist.WriteToFile( infoPlistPath );
 		}
 
 
@@ -445,12 +444,12 @@ namespace UE.Xcode
 			var frameworkFileName = Path.GetFileName( frameworkPath );
 			// Holds the framework's containing folder relative to the project, e.g.
 			// "/b/Foo/X.framework" gives "Foo/".
-			var absolutePathToFramework = makePathRelativeToXcodeProject( frameworkPath.Replace( frameworkFileName, string.Empty ) );
+			var frameworkFolder = makePathRelativeToXcodeProject( frameworkPath.Replace( frameworkFileName, string.Empty ) );
 
 			frameworkPath = makePathRelativeToXcodeProject( frameworkPath );
 			if( !_shouldCopyFilesIntoXcodeProject )
 			{
-				absolutePathToFramework = "../" + absolutePathToFramework;
+				frameworkFolder = "../" + frameworkFolder;
 				frameworkPath = "../" + frameworkPath;
 			}
 
@@ -465,7 +464,7 @@ namespace UE.Xcode
 
 			// The search path points at the containing folder, while the file reference points at
 			// the framework itself.
-			_project.AddBuildProperty( _targetGuids, "FRAMEWORK_SEARCH_PATHS", absolutePathToFramework );
+			_project.AddBuildProperty( _targetGuids, "FRAMEWORK_SEARCH_PATHS", frameworkFolder );
 		}
 
 
@@ -547,15 +546,12 @@ namespace UE.Xcode
 
 			try
 			{
-				var uri1 = _pathToBuiltProject;
-				var uri2 = new Uri( filePath );
-				var uri3 = new Uri(uri1);
+				var referenceUri = new Uri( _pathToBuiltProject );
+				var fileUri = new Uri( filePath );
 				// Because the base ends in "/", base "/b/" and file "/b/Foo/a.m" give "Foo/a.m",
 				// and a file outside the base gives a "../" form. The result is URI-escaped, so a
 				// space comes back as "%20".
-				var diffUri = uri3.MakeRelativeUri(uri2);
-
-				return diffUri.ToString();
+				return referenceUri.MakeRelativeUri( fileUri ).ToString();
 			}
 			catch( System.Exception e )
 			{
@@ -600,7 +596,6 @@ namespace UE.Xcode
 		// only logs if high detail is enabled
 		void logHigh( string message )
 		{
-			// Gated by _enableHighDetailLogs, which the constructor sets only at its end.
 			if( _enableHighDetailLogs )
 				Debug.Log( message );
 		}
